@@ -1,0 +1,8 @@
+namespace WpfAPP
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}
