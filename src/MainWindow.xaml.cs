@@ -69,7 +69,7 @@ namespace WpfAPP
             // - El siguiente byte indica el tipo de mensaje (3 bits altos) y el largo del mensaje (5 bits bajos).
             // - Termina con un checksum, que es la suma de los bytes del mensaje (módulo 256).
             #endregion
-            byte[] pBytesBuffer = new byte[16]; // 16 bytes maximo
+            byte[] pBytesBuffer = new byte[32]; // 32 bytes maximo (largo de 5 bits)
             bool flagCabecera = false; // flag para saber si se ha recibido la cabecera
             int idxTipoMensaje, idxLargoMensaje; // Tipo de mensaje y largo del mensaje
             int checksumCalculado = 0;
