@@ -118,7 +118,7 @@ namespace WpfAPP
                 // Evalúa el mensaje recibido y ejecuta la acción correspondiente
                 if (pBytesBuffer[0] == checksumCalculado)
                 {
-                    if (lowInfoButton == 5 && allInfoButton == 1721145 && ((byte)hightInfoButton) == 1)
+                    if (lowInfoButton == 5 && allInfoButton == 1721145 && hightInfoButton == 1)
                     {
                         for (int i = 0; i < 2; i++)
                         {
