@@ -120,7 +120,7 @@ namespace WpfAPP
                 {
                     if (lowInfoButton == 5 && allInfoButton == 1721145 && hightInfoButton == 1)
                     {
-                        for (int i = 0; i < 2; i++)
+                        for (int i = 0; i < PinsChanged.Length; i++)
                         {
                             switch (PinsChanged[i])
                             {
