@@ -71,7 +71,7 @@ namespace WpfAPP
             #endregion
             byte[] pBytesBuffer = new byte[32]; // 32 bytes maximo (largo de 5 bits)
             bool flagCabecera = false; // flag para saber si se ha recibido la cabecera
-            int idxTipoMensaje, idxLargoMensaje; // Tipo de mensaje y largo del mensaje
+            int tipoMensaje, largoMensaje; // Tipo de mensaje y largo del mensaje
             int checksumCalculado = 0;
             int allInfoButton = 0;
             int lowInfoButton = 0, hightInfoButton = 0;
@@ -96,9 +96,9 @@ namespace WpfAPP
                 // Recibe los demás bytes del mensaje, comenzando por el Largo del mensaje
                 serialPort.Read(pBytesBuffer, 0, 1);
                 checksumCalculado += pBytesBuffer[0]; // actualiza el checksum calculado
-                idxTipoMensaje = pBytesBuffer[0] >> 5;
-                idxLargoMensaje = pBytesBuffer[0] & 0B11111;
-                for (int i = 0; i < idxLargoMensaje - 1; i++)
+                tipoMensaje = pBytesBuffer[0] >> 5;
+                largoMensaje = pBytesBuffer[0] & 0B11111;
+                for (int i = 0; i < largoMensaje - 1; i++)
                 {
                     serialPort.Read(pBytesBuffer, i, 1);
                     checksumCalculado += pBytesBuffer[i];
